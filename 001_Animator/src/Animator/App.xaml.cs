@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Animator;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,303 @@
+using System;
+using System.IO;
+
+namespace Animator
+{
+	public class LoadFli
+	{
+		string fn;
+		MainWindow frame;
+
+		public void init(string filename, MainWindow parent)
+		{
+			fn = filename;
+			frame = parent;
+		}
+
+		private static byte[] read_chunk(Stream s, int size_of_chunk)
+		{
+			require(size_of_chunk >= 6 && size_of_chunk - 6 <= s.Length - s.Position);
+			byte[] chunk_data = new byte[size_of_chunk - 6];
+			s.ReadExactly(chunk_data);
+			return chunk_data;
+		}
+
+		private static void require(bool condition)
+		{
+			if (!condition) {
+				throw new IOException("Malformed FLI/FLC data");
+			}
+		}
+
+		public void run()
+		{
+			try {
+				if (File.Exists(fn)) {
+					using (Stream s = File.OpenRead(fn)) {
+						int[] red = new int[256];
+						int[] green = new int[256];
+						int[] blue = new int[256];
+						byte[] h1 = new byte[128];
+						s.ReadExactly(h1);
+
+						int id = Utils.byte_swap(h1[4], h1[5]);
+						int frame_speed = 0;
+						switch (id) {
+							case 0xAF11:
+								{
+									Console.WriteLine("Old FLI file");
+									int fps3 = Utils.byte_swap(h1[16], h1[17]);
+									Console.WriteLine("FPS" + fps3.ToString());
+									frame_speed = 70 / Utils.byte_swap(h1[16], h1[17]);
+									break;
+								}
+							case 0xAF12:
+								{
+									Console.WriteLine("New FLC file");
+									// Use a 1khz clock
+									frame_speed = 1000 / Utils.byte_swap(h1[16], h1[17]);
+									break;
+								}
+							default:
+								{
+									Console.WriteLine("Unknown FLI/FLC Type" + id.ToString());
+									frame_speed = 1000 / Utils.byte_swap(h1[16], h1[17]);
+									break;
+								}
+						}
+
+						int res_w = Utils.byte_swap(h1[8], h1[9]);
+						int res_h = Utils.byte_swap(h1[10], h1[11]);
+						int res_d = Utils.byte_swap(h1[12], h1[13]);
+
+						Console.WriteLine("Res: " + res_w.ToString() + " x " + res_h.ToString() + " x " + res_d.ToString());
+
+						if (res_w < 0 || res_h < 0 || (long)res_w * res_h * 4 > Array.MaxLength) {
+							Console.WriteLine("FLC : Unsupported dimensions!");
+							return;
+						}
+
+						int[,] image = new int[res_w, res_h];
+						byte[] output = new byte[res_w * res_h * 4];
+						int frames = Utils.byte_swap(h1[6], h1[7]);
+						Console.WriteLine("Frames: " + frames.ToString() + " @ " + frame_speed.ToString() + " fps");
+
+						frame.width = res_w;
+						frame.height = res_h;
+						frame.depth = res_d;
+						frame.fps = frame_speed;
+
+						byte[] chk = new byte[16];
+						bool valid = false;
+
+						byte[] ch = new byte[6];
+						byte[] data = new byte[1];
+
+						frame.frames.Clear();
+						while (frame.thumb_panel.Children.Count > 0) {
+							frame.thumb_panel.Children.RemoveAt(frame.thumb_panel.Children.Count - 1);
+						}
+						int l;
+						int x, y;
+						for (int f = 0; f < frames; f++) {
+							s.ReadExactly(chk);
+							int bytes_this_frame = Utils.byte_swap(chk[4], chk[5]);
+							int nchunks = Utils.byte_swap(chk[6], chk[7]);
+
+							valid = false;
+							for (int chunk = 0; chunk < nchunks; chunk++) {
+								s.ReadExactly(ch);
+								int size_of_chunk = Utils.swp(ch[0], ch[1], ch[2], ch[3]);
+								int chunk_type = Utils.byte_swap(ch[4], ch[5]);
+								valid = false;
+								switch (chunk_type) {
+									case 11:
+										{
+											byte[] cb = new byte[4];
+											s.ReadExactly(cb);
+											int howmany = cb[3];
+											if (howmany == 0) {
+												howmany = 256;
+											}
+											if (howmany < 0) {
+												howmany += 256;
+											}
+											data = new byte[howmany * 3];
+											s.ReadExactly(data);
+											int q = 0;
+											for (int ch_d = 0; ch_d < howmany; ch_d++) {
+												int rr = data[q + 0];
+												int gg = data[q + 1];
+												int bb = data[q + 2];
+												q += 3;
+
+												red[ch_d] = ((rr << 2));
+												green[ch_d] = ((gg << 2));
+												blue[ch_d] = ((bb << 2));
+											}
+											break;
+										}
+									case 12:
+										{
+											data = read_chunk(s, size_of_chunk);
+											require(data.Length >= 4);
+
+											int posx = Utils.byte_swap(data[0], data[1]);
+											int posy = Utils.byte_swap(data[2], data[3]);
+											require(posx >= 0 && posy >= 0 && posx + posy <= res_h);
+											l = 4;
+
+											for (int scan_y = posx; scan_y < posx + posy; scan_y++) {
+												x = 0;
+												require(l < data.Length);
+												int bytes = data[l++];
+												if (bytes < 0) {
+													bytes += 256;
+												}
+												for (int i = 0; i < bytes; i++) {
+													require(l + 2 <= data.Length);
+													int bytes2 = data[l++];
+
+													if (bytes2 < 0) {
+														bytes2 += 256;
+													}
+													x = x + bytes2;
+
+													int yyy = (sbyte)data[l++];
+													if (yyy > 0) {
+														require(x + yyy <= res_w && l + yyy <= data.Length);
+														for (int h = 0; h < yyy; h++) {
+															int pp = data[l++];
+															image[x, scan_y] = pp;
+															x++;
+														}
+													} else {
+														if (yyy < 0) {
+															yyy = (0 - yyy);
+															require(x + yyy <= res_w && l < data.Length);
+															int ppp = data[l++];
+															for (int h = 0; h < yyy; h++) {
+																image[x, scan_y] = ppp;
+																x++;
+															}
+														}
+													}
+												}
+											}
+											valid = true;
+											break;
+										}
+									case 4:
+										{
+											byte[] cb = new byte[4];
+											s.ReadExactly(cb);
+											int howmany = cb[3];
+											if (howmany == 0) {
+												howmany = 256;
+											}
+											if (howmany < 0) {
+												howmany += 256;
+											}
+											data = new byte[howmany * 3];
+											s.ReadExactly(data);
+											int q = 0;
+											for (int ch_d = 0; ch_d < howmany; ch_d++) {
+												int rr = data[q + 0];
+												int gg = data[q + 1];
+												int bb = data[q + 2];
+												q += 3;
+												red[ch_d] = rr;
+												green[ch_d] = gg;
+												blue[ch_d] = bb;
+											}
+											break;
+										}
+									case 15:
+										{
+											data = read_chunk(s, size_of_chunk);
+											l = 0;
+											for (int scan_y = 0; scan_y < res_h; scan_y++) {
+												x = 0;
+												require(l < data.Length);
+												int numpackets = data[l++];
+												do {
+													require(l < data.Length);
+													int bytes = (sbyte)data[l++];
+													if (bytes > 0) {
+														require(x + bytes <= res_w && l < data.Length);
+														int colours = data[l++];
+														for (int i = 0; i < bytes; i++) {
+															image[x, scan_y] = colours;
+															x++;
+														}
+													} else {
+														bytes = (0 - bytes);
+														require(x + bytes <= res_w && l + bytes <= data.Length);
+														for (int i = 0; i < bytes; i++) {
+															int colours = data[l++];
+															image[x, scan_y] = colours;
+															x++;
+														}
+													}
+												} while (x < res_w);
+											}
+											valid = true;
+											break;
+										}
+									case 16:
+										{
+											data = read_chunk(s, size_of_chunk);
+											require(data.Length >= res_w * res_h);
+											l = 0;
+											for (int scan_y = 0; scan_y < res_h; scan_y++) {
+												for (int i = 0; i < res_w; i++) {
+													int colours = data[l];
+													image[i, scan_y] = colours;
+													l++;
+												}
+											}
+											valid = true;
+											break;
+										}
+									case 13:
+									case 14:
+									default:
+										{
+											// Only Data Read
+											Console.WriteLine(chunk_type.ToString() + ". Unknown Chunk [" + size_of_chunk.ToString() + "]");
+											require(size_of_chunk >= 6 && size_of_chunk - 6 <= s.Length - s.Position);
+											s.Seek(size_of_chunk - 6, SeekOrigin.Current);
+											break;
+										}
+								}
+							}
+							if (valid) {
+								y = 0;
+								for (int h = 0; h < res_h; h++) {
+									for (int w = 0; w < res_w; w++) {
+
+										int yyy = image[w, h];
+										output[y + 0] = (byte)blue[yyy];
+										output[y + 1] = (byte)green[yyy];
+										output[y + 2] = (byte)red[yyy];
+										output[y + 3] = 255;
+										y += 4;
+									}
+								}
+
+								// Save the Image
+								frame.add_frame(output, res_w, res_h);
+							}
+						}
+						Console.WriteLine("FLC Loaded!");
+					}
+					frame.update_screen();
+				}
+
+			} catch (System.IO.IOException e) {
+				Console.WriteLine("FLC : Problem loading the file!");
+				Console.WriteLine(e);
+			}
+		}
+	}
+}

@@ -1,0 +1,326 @@
+namespace Animator;
+    using System;
+    using System.IO;
+    using System.Linq;
+
+    internal class SaveAvi{
+
+        private MainWindow parent;
+        private string outname;
+        private short width, height;
+        private short frames;
+        private int speed;
+        private byte[] header = new byte[128];
+        private byte[] chunkhdr = new byte[6];
+        private byte[] framehdr = new byte[16];
+        private byte[] pal = new byte[772];
+        private int fps = 7;
+
+
+        public SaveAvi(MainWindow p, string fn ){
+            parent = p;
+            width = (short) parent.width;
+            height =(short) parent.height;
+            outname = fn;
+            speed = 142;
+        }
+
+        public void run (){
+            Console.WriteLine("Speed: " + speed.ToString());
+
+            byte[] lisztl = new byte[ 8 + 48];
+            byte[] listvids = new byte[ 56];
+            byte[] stream = new byte[ 40];
+            byte[] junk  = new byte[8];
+            byte[] riff = new byte[12];
+            riff[0] = (byte)'R';
+            riff[1] = (byte)'I';
+            riff[2] = (byte)'F';
+            riff[3] = (byte)'F';
+            riff[8] = (byte)'A';
+            riff[9] = (byte)'V';
+            riff[10] = (byte)'I';
+            riff[11] = (byte)' ';
+
+
+            byte[] headerl = new byte[ 12 ];
+            headerl[0] = (byte)'L';
+            headerl[1] = (byte)'I';
+            headerl[2] = (byte)'S';
+            headerl[3] = (byte)'T';
+            headerl[8] = (byte)'h';
+            headerl[9] = (byte)'d';
+            headerl[10] = (byte)'r';
+            headerl[11] = (byte)'l';
+
+            try {
+                using(Stream file = File.Create(outname)){
+
+                    frames = (short) parent.frames.Count();
+                    Console.WriteLine("Saving");
+                    Console.WriteLine("======");
+                    Console.WriteLine("Frames: " + frames + " @ " + fps + " fps");
+                    Console.WriteLine("Res: " + width + " x " + height);
+
+
+
+                    byte[] data;
+
+                    int framesize = width * height * 3;
+                    int total = 8196 + (frames * (8+framesize));
+                    total += 8 + (16 * frames);
+
+                    riff[4] = (byte)((total) & 255);
+                    riff[5] = (byte)((total>>8)&255);
+                    riff[6] = (byte)((total>>16)&255);
+                    riff[7] = (byte)((total>>24)&255);
+
+                    file.Write(riff);
+
+                    int cs = 4 + (8 + 56) + (8 + 4244) + (8 + 260);
+
+
+                    headerl[4] = (byte)((cs) &255);
+                    headerl[5] =(byte)((cs>> 8 &255));
+                    headerl[6] =(byte)((cs>> 16 &255));
+                    headerl[7] =(byte)((cs>> 24 &255));
+                    file.Write(headerl);
+
+
+                    junk[0] = (byte)'a';
+                    junk[1] = (byte)'v';
+                    junk[2] = (byte)'i';
+                    junk[3] = (byte)'h';
+                    junk[4] = (byte)(lisztl.Length);
+                    file.Write(junk);
+
+                    lisztl[12] = 10;
+                    lisztl[13] = 0;
+                    lisztl[14] = 0;
+                    lisztl[15] = 0;
+
+                    lisztl[16] = (byte)((frames)&255);
+                    lisztl[17] = (byte)((frames >> 8)&255);
+                    lisztl[18] = (byte)((frames >> 16)&255);
+                    lisztl[19] = (byte)((frames >> 24)&255);
+
+                    lisztl[24] = 0x1;
+                    lisztl[25] = 0x00;
+                    lisztl[26] = 0x00;
+                    lisztl[27] = 0x00;
+
+                    lisztl[32] = (byte)(width&255);
+                    lisztl[33] = (byte)((width >> 8)&255);
+                    lisztl[34] = (byte)((width >> 16)&255);
+                    lisztl[35] = (byte)((width >> 24)&255);
+
+                    lisztl[36] = (byte)(height&255);
+                    lisztl[37] = (byte)((height >> 8)&255);
+                    lisztl[38] = (byte)((height >> 16)&255);
+                    lisztl[39] = (byte)((height >> 24)&255);
+
+                    file.Write(lisztl,0, lisztl.Length);
+
+                    cs = 4 + ( 8+ 56) + (8 + 40) + (8 + 4120);
+
+
+                    headerl[4] = (byte)((cs) &255);
+                    headerl[5] =(byte)((cs>> 8 &255));
+                    headerl[6] =(byte)((cs>> 16 &255));
+                    headerl[7] =(byte)((cs>> 24 &255));
+                    headerl[8] = (byte)'s';
+                    headerl[9] =(byte)'t';
+                    headerl[10] =(byte)'r';
+                    headerl[11] =(byte)'l';
+                    file.Write(headerl);
+
+
+                    junk[0] = (byte)'s';
+                    junk[1] = (byte)'t';
+                    junk[2] = (byte)'r';
+                    junk[3] = (byte)'h';
+                    junk[4] = (byte)(listvids.Length);
+                    file.Write(junk);
+
+
+                    listvids[0] = (byte)'v';
+                    listvids[1] = (byte)'i';
+                    listvids[2] = (byte)'d';
+                    listvids[3] = (byte)'s';
+                    listvids[4] = (byte)'D';
+                    listvids[5] = (byte)'I';
+                    listvids[6] = (byte)'B';
+                    listvids[7] = (byte)' ';// DIB stream type
+
+                    listvids[20] = (byte)1;
+                    listvids[21] = (byte)0;
+                    listvids[22] = (byte)0;
+                    listvids[23] = (byte)0;
+                    listvids[24] = (byte) (parent.fps & 255);
+                    listvids[25] = (byte)0;
+                    listvids[26] = (byte)0;
+                    listvids[27] = (byte)0;
+
+                    file.Write(listvids,0, listvids.Length);
+
+
+                    junk[0] = (byte)'s';
+                    junk[1] = (byte)'t';
+                    junk[2] = (byte)'r';
+                    junk[3] = (byte)'f';
+                    junk[4] = (byte)(stream.Length);
+                    file.Write(junk);
+
+                    stream[4] = (byte)(width&255);
+                    stream[5] = (byte)((width >> 8)&255);
+                    stream[6] = (byte)((width >> 16)&255);
+                    stream[7] = (byte)((width >> 24)&255);
+
+                    stream[8] = (byte)(height&255);
+                    stream[9] = (byte)((height >> 8)&255);
+                    stream[10] = (byte)((height >> 16)&255);
+                    stream[11] = (byte)((height >> 24)&255);
+                    stream[12] = 1;
+                    stream[13] = 0;
+
+
+                    stream[14] = 24;
+                    stream[15] = 0;
+
+                    file.Write(stream,0, stream.Length);
+
+
+                    cs = 4096 + 24;
+                    data = new byte[cs];
+                    junk[0] = (byte)'J';
+                    junk[1] = (byte)'U';
+                    junk[2] = (byte)'N';
+                    junk[3] = (byte)'K';
+                    junk[4] = (byte) (cs&255);
+                    junk[5] = (byte) ((cs>>8)&255);
+                    junk[6] = (byte) ((cs>>16)&255);
+                    junk[7] = (byte) ((cs>>24)&255);
+                    file.Write(junk);
+                    file.Write(data);
+
+
+
+
+                    cs = 256 + 4;
+                    headerl[4] = (byte)((cs) &255);
+                    headerl[5] =(byte)((cs>> 8 &255));
+                    headerl[6] =(byte)((cs>> 16 &255));
+                    headerl[7] =(byte)((cs>> 24 &255));
+                    headerl[8] = (byte)'o';
+                    headerl[9] =(byte)'d';
+                    headerl[10] =(byte)'m';
+                    headerl[11] =(byte)'l';
+
+                    file.Write(headerl);
+
+                    junk[0] = (byte)'d';
+                    junk[1] = (byte)'m';
+                    junk[2] = (byte)'l';
+                    junk[3] = (byte)'h';
+                    cs = 0 + 248;
+                    junk[4] = (byte) (cs &255);
+                    junk[5] = (byte) ((cs >> 8)&255);
+                    junk[6] = (byte) ((cs >> 16)&255);
+                    junk[7] = (byte) ((cs >> 24)&255);
+
+                    file.Write(junk);
+                    data = new byte[248];
+                    data[0] = (byte)((frames)&255);
+                    data[1] = (byte)((frames >> 8)&255);
+                    data[2] = (byte)((frames >> 16)&255);
+                    data[3] = (byte)((frames >> 24)&255);
+
+                    file.Write(data);
+
+                    cs = 3576;
+                    data = new byte[cs];
+                    junk[0] = (byte)'J';
+                    junk[1] = (byte)'U';
+                    junk[2] = (byte)'N';
+                    junk[3] = (byte)'K';
+                    junk[4] = (byte) (cs&255);
+                    junk[5] = (byte) ((cs>>8)&255);
+                    junk[6] = (byte) ((cs>>16)&255);
+                    junk[7] = (byte) ((cs>>24)&255);
+                    file.Write(junk);
+                    file.Write(data);
+
+
+                    cs = (frames *(framesize+8)) + 4;
+                    headerl[4] = (byte)((cs) &255);
+                    headerl[5] =(byte)((cs>> 8 &255));
+                    headerl[6] =(byte)((cs>> 16 &255));
+                    headerl[7] =(byte)((cs>> 24 &255));
+                    headerl[8] = (byte)'m';
+                    headerl[9] =(byte)'o';
+                    headerl[10] =(byte)'v';
+                    headerl[11] =(byte)'i';
+
+                    file.Write(headerl);
+
+                    for(int i=0; i < frames; i++){
+                        junk[0] = (byte)'0';
+                        junk[1] = (byte)'0';
+                        junk[2] = (byte)'d';
+                        junk[3] = (byte)'b';
+
+                        junk[4] = (byte) (framesize &255);
+                        junk[5] = (byte) ((framesize >> 8)&255);
+                        junk[6] = (byte) ((framesize >> 16)&255);
+                        junk[7] = (byte) ((framesize >> 24)&255);
+
+                        file.Write(junk);
+                        parent.frames[i].make_true();
+                        file.Write(AnimFrame.true_bit);
+                    }
+
+                    cs =frames * 16;
+                    data = new byte[cs];
+
+                    junk[0] = (byte)'i';
+                    junk[1] = (byte)'d';
+                    junk[2] = (byte)'x';
+                    junk[3] = (byte)'1';
+
+                    junk[4] = (byte) (cs &255);
+                    junk[5] = (byte) ((cs >> 8) &255);
+                    junk[6] = (byte) ((cs >> 16)&255);
+                    junk[7] = (byte) ((cs >> 24)&255);
+
+                    file.Write(junk);
+
+                    for(int i=0; i < frames; i++){
+                        junk[0] = (byte)'0';
+                        junk[1] = (byte)'0';
+                        junk[2] = (byte)'d';
+                        junk[3] = (byte)'b';
+
+                        junk[4] = (byte) (16 &255);
+                        junk[5] = (byte) ((16 >> 8)&255);
+                        junk[6] = (byte) ((16 >> 16)&255);
+                        junk[7] = (byte) ((16 >> 24)&255);
+                        file.Write(junk);
+                        cs = 4 + i * (framesize+8) ;
+                        junk[0] = (byte) (cs &255);
+                        junk[1] = (byte) ((cs >> 8)&255);
+                        junk[2] = (byte) ((cs >> 16)&255);
+                        junk[3] = (byte) ((cs >> 24)&255);
+                        junk[4] = (byte) (framesize &255);
+                        junk[5] = (byte) ((framesize >> 8)&255);
+                        junk[6] = (byte) ((framesize >> 16)&255);
+                        junk[7] = (byte) ((framesize >> 24)&255);
+
+                        file.Write(junk);
+                    }
+                }
+            } catch (IOException e) {
+                    Console.WriteLine("Save AVI file not found error...");
+                    Console.WriteLine(e);
+            }
+        }
+    }
