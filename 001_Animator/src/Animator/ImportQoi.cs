@@ -82,7 +82,6 @@ namespace Animator
 								col.r = data[i++];
 								col.g = data[i++];
 								col.b = data[i++];
-								col.a = 255;
 								match2 = true;
 								break;
 							}
