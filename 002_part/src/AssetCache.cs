@@ -75,8 +75,8 @@ internal class AssetCache
         // dump custom key cache
         {
             float cusSize = 0;
-            // Iterates customKeys rather than customCacheSet, so slots keyed by built-in cache
-            // numbers are counted below but not listed individually.
+            // Iterates customKeys rather than customCacheSet, so slots of keys not made by
+            // CacheKey(string) are counted below but not listed individually.
             foreach (var kv in customKeys)
             {
                 CacheNode ci;
@@ -161,9 +161,10 @@ internal class AssetCache
                 }
             }
             lst.Add(cINew);
+            return true;
         }
-        // Every accepted call, built-in or custom, also reaches this block, so customCacheSet
-        // holds one node per key: the most recent asset name stored under it.
+        // customCacheSet holds one node per custom key: the most recent asset name stored under
+        // it.
         CacheNode ci1;
         if (customCacheSet.TryGetValue(cacheKey, out ci1))
         {
