@@ -197,6 +197,24 @@ namespace ChatClientUnity
 		}
 
 		/// <summary>
+		/// Called from the game thread: takes the oldest packet the worker has parsed, if any.
+		/// </summary>
+		public bool ReceivePacket (out ChatOpcode opcode, out PacketBase packet)
+		{
+			lock (receivedPacketsLock){
+				if (receivedPackets.Count == 0){
+					opcode = ChatOpcode.Null;
+					packet = null;
+					return false;
+				}
+				OpcodePacketPair item = receivedPackets.Dequeue ();
+				opcode = item.opcode;
+				packet = item.packet;
+				return true;
+			}
+		}
+
+		/// <summary>
 		/// Frame layout: a 4-byte little-endian total length, then the opcode byte, then the body.
 		/// The length counts itself, so a 10-byte body gives 4 + 1 + 10 = 15. Called from the game
 		/// thread; the bytes are only queued here and go out on the worker's next SendPackets.
