@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using UnityEngine;
 using Xunit;
+using static EngineLoop;
 using Object = UnityEngine.Object;
 
 public class PartTests : IDisposable
@@ -82,36 +83,6 @@ public class PartTests : IDisposable
     static AssetbundleCatalog.GameAssetNode Node(string asset)
     {
         return GameAssetConfig.catalog.GetNode(GameAssetConfig.GetAssetbundleName(asset, GameAsset.AssetTypes.Object));
-    }
-
-    internal static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++)
-        {
-            EngineHost.RunFrame();
-            GameAsset.Update();
-            Thread.Sleep(5);
-        }
-    }
-
-    internal static void RunUntil(Func<bool> done)
-    {
-        var end = DateTime.Now.AddSeconds(10);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Frames(1);
-        }
-    }
-
-    internal static string CaptureLog(Action<StringWriter> action)
-    {
-        var old = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { action(log); }
-        finally { Console.SetOut(old); }
-        return log.ToString();
     }
 
     static Object? Load(string asset, int cacheKey = -1, GameAsset.OnLoadProgress? progress = null)
