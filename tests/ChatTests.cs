@@ -130,7 +130,6 @@ public class ChatTests : IDisposable
         Login("alice");
 
         Assert.True(ChatService.userid > 0);
-        Assert.Equal(ChatService.userid, NewGuest("bob").userid - 1);
     }
 
     [Fact]

@@ -107,7 +107,10 @@ namespace ChatShared.Packets
 		protected override void Read (BinaryReader r) {}
 	}
 
-	public class PingPacket : PacketBase<PingPacket>
+	/// <summary>
+	/// A body of one request id: PingPacket and PongPacket.
+	/// </summary>
+	public abstract class RequestIdPacket<T> : PacketBase<T> where T : RequestIdPacket<T>, new()
 	{
 		public int requestId;
 
@@ -115,13 +118,9 @@ namespace ChatShared.Packets
 		protected override void Read (BinaryReader r) { requestId = r.ReadInt32 (); }
 	}
 
-	public class PongPacket : PacketBase<PongPacket>
-	{
-		public int requestId;
+	public class PingPacket : RequestIdPacket<PingPacket> {}
 
-		protected override void Write (BinaryWriter w) { w.Write (requestId); }
-		protected override void Read (BinaryReader r) { requestId = r.ReadInt32 (); }
-	}
+	public class PongPacket : RequestIdPacket<PongPacket> {}
 
 	/// <summary>
 	/// An empty name asks for a new anonymous channel.
@@ -145,7 +144,10 @@ namespace ChatShared.Packets
 		protected override void Read (BinaryReader r) { requestId = r.ReadInt32 (); result = (ChatErrorCode)r.ReadByte (); channelId = r.ReadInt64 (); }
 	}
 
-	public class JoinChannelPacket : PacketBase<JoinChannelPacket>
+	/// <summary>
+	/// A body of one channel id: JoinChannelPacket and LeaveChannelPacket.
+	/// </summary>
+	public abstract class ChannelPacket<T> : PacketBase<T> where T : ChannelPacket<T>, new()
 	{
 		public long channel;
 
@@ -153,13 +155,9 @@ namespace ChatShared.Packets
 		protected override void Read (BinaryReader r) { channel = r.ReadInt64 (); }
 	}
 
-	public class LeaveChannelPacket : PacketBase<LeaveChannelPacket>
-	{
-		public long channel;
+	public class JoinChannelPacket : ChannelPacket<JoinChannelPacket> {}
 
-		protected override void Write (BinaryWriter w) { w.Write (channel); }
-		protected override void Read (BinaryReader r) { channel = r.ReadInt64 (); }
-	}
+	public class LeaveChannelPacket : ChannelPacket<LeaveChannelPacket> {}
 
 	public class SetChannelOptionPacket : PacketBase<SetChannelOptionPacket>
 	{
