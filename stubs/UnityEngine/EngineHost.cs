@@ -120,7 +120,6 @@ namespace UnityEngine
                 c.done = true;
                 return;
             }
-            c.done |= c.owner.destroyed;
             c.yieldFrame = frame;
             var wait = c.routine.Current as WaitForSeconds;
             c.resumeAt = wait == null ? 0 : Now + wait.seconds;

@@ -85,7 +85,7 @@ namespace UnityEngine
         // Bytes without the bundle signature are a broken download: no bundle.
         internal static AssetBundle FromBytes(byte[] data, string name)
         {
-            if (data.Length < signature.Length || !data.AsSpan(0, signature.Length).SequenceEqual(signature))
+            if (!data.AsSpan().StartsWith(signature))
                 return null;
             return new AssetBundle { name = name, mainAsset = new Object { name = name } };
         }
