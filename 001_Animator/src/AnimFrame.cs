@@ -52,7 +52,7 @@ public class AnimFrame
             // size.
             two_bit = new byte[40 * 100];
             eight_bit = new byte[width * height];
-            true_bit = new byte[width * height * 3];
+            true_bit = new byte[((width * 3 + 3) & ~3) * height];
             undo = new byte[width * height * 4];
             // Odd sizes round down, e.g. 161 wide gives an 80-wide thumbnail.
             thumb_width = w / 2;
@@ -281,19 +281,21 @@ public class AnimFrame
         int n = 0, s = 0;
         int[] buf = new int[160 * 100];
 
-        // Larger frames are point-sampled with one ratio for both axes, taken from the longer side
-        // to keep the aspect. E.g. 320x200 gives 2.0, reading every second pixel and row.
+        // Larger frames are point-sampled with one ratio for both axes, the smaller of the two, so
+        // the aspect is kept and every read stays inside the frame; the rest of the longer axis is
+        // cut off. E.g. 320x200 gives 2.0, reading every second pixel and row, and 320x150 gives
+        // 1.5, reading its left 240 columns.
         if (width > 160 || height > 100)
         {
             float hrat = width / 160f;
             float vrat = height / 100f;
 
-            if (width > height)
+            if (hrat < vrat)
             {
                 vrat = hrat;
             }
 
-            if (height > width)
+            if (vrat < hrat)
             {
                 hrat = vrat;
             }
@@ -327,9 +329,11 @@ public class AnimFrame
         }
         else
         {
-            // Frames within 160x100 are copied without scaling.
+            // Frames within 160x100 are copied without scaling into the top-left corner, each row
+            // starting a 160-wide output row; the rest stays black.
             for (int y = 0; y < height; y++)
             {
+                n = y * 160;
                 for (int x = 0; x < width; x++)
                 {
                     s = y * (width * 4) + x * 4;
@@ -423,7 +427,8 @@ public class AnimFrame
     }
 
     /// <summary>
-    /// Writes 24-bit B, G, R with the last row first, dropping alpha.
+    /// Writes 24-bit B, G, R with the last row first, dropping alpha. Each row is padded to a
+    /// multiple of 4 bytes, as a DIB frame is.
     /// </summary>
     public void make_true()
     {
@@ -431,7 +436,7 @@ public class AnimFrame
 
         for (int y = 0; y < height; y++)
         {
-            int s = (height - 1 - y) * (width * 3);
+            int s = (height - 1 - y) * ((width * 3 + 3) & ~3);
 
             for (int x = 0; x < width; x++)
             {

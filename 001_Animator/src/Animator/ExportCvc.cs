@@ -18,7 +18,7 @@ class ExportCvc(MainWindow p, string fn)
     private byte[] frame = new byte[4000];
     private byte[] comp = new byte[16000];
     private byte[] prev = new byte[4000];
-    public void run()
+    public bool run()
     {
         int n = 0;
 
@@ -94,11 +94,13 @@ class ExportCvc(MainWindow p, string fn)
                 Console.WriteLine("Filesize " + n);
             }
         }
-        catch (IOException err)
+        catch (Exception err) when (err is IOException || err is UnauthorizedAccessException)
         {
             Console.WriteLine("ExportCvc Exception:");
             Console.WriteLine(err);
+            return false;
         }
+        return true;
     }
 
     /// <summary>

@@ -155,6 +155,8 @@ namespace Animator
 										s.Seek(nSz, SeekOrigin.Current);
 										break;
 								}
+								// A chunk of odd size is followed by a pad byte.
+								s.Seek(nSz & 1, SeekOrigin.Current);
 							}
 							if (nSz == 0) {
 								Console.WriteLine("Panic Exit!");
@@ -203,24 +205,34 @@ namespace Animator
 								Console.WriteLine("AVI : Frame size out of range!");
 								return false;
 							}
+							// Only video chunks (##db, ##dc) are frames: a list such as "rec " is
+							// entered past its type, and other chunks such as audio are passed over.
+							string tag = ((char)t2[0]).ToString() + (char)t2[1] + (char)t2[2] + (char)t2[3];
+							if (!tag.EndsWith("db") && !tag.EndsWith("dc")) {
+								s.Seek(tag.Equals("LIST") ? 4 : nSz + (nSz & 1), SeekOrigin.Current);
+								j--;
+								continue;
+							}
 							if (nSz > 0) {
 								// Check imgData is big enough to hold the image
 								if (nSz != imgData.Length) {
 									imgData = new byte[nSz];
 								}
 								s.ReadExactly(imgData);
+								s.Seek(nSz & 1, SeekOrigin.Current);
 
 								int hh = 0;
 								
 								switch (compress) {
 									case 0: {
-											// DIB BI_RGB
-											if (imgData.Length < bmhd_w * bmhd_h * 3) {
+											// DIB BI_RGB: each row is padded to a multiple of 4 bytes
+											int stride = (bmhd_w * 3 + 3) & ~3;
+											if (imgData.Length < stride * bmhd_h) {
 												Console.WriteLine("AVI : Frame data too short!");
 												return false;
 											}
 											for (int y = 0; y < bmhd_h; y++) {
-												int yy = ((bmhd_h - 1) - y) * (bmhd_w * 3);
+												int yy = ((bmhd_h - 1) - y) * stride;
 												for (int x = 0; x < bmhd_w; x++) {
 													rgb2[hh + 0] = imgData[yy + 0];	// Blue
 													rgb2[hh + 1] = imgData[yy + 1];	// Green

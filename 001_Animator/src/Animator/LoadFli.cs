@@ -48,20 +48,20 @@ namespace Animator
 									Console.WriteLine("Old FLI file");
 									int fps3 = Utils.byte_swap(h1[16], h1[17]);
 									Console.WriteLine("FPS" + fps3.ToString());
-									frame_speed = 70 / Utils.byte_swap(h1[16], h1[17]);
+									frame_speed = 70 / Math.Max(Utils.byte_swap(h1[16], h1[17]), 1);
 									break;
 								}
 							case 0xAF12:
 								{
 									Console.WriteLine("New FLC file");
-									// Use a 1khz clock
-									frame_speed = 1000 / Utils.byte_swap(h1[16], h1[17]);
+									// Use a 1khz clock; a speed of 0 (no delay) counts as 1 ms
+									frame_speed = 1000 / Math.Max(Utils.byte_swap(h1[16], h1[17]), 1);
 									break;
 								}
 							default:
 								{
 									Console.WriteLine("Unknown FLI/FLC Type" + id.ToString());
-									frame_speed = 1000 / Utils.byte_swap(h1[16], h1[17]);
+									frame_speed = 1000 / Math.Max(Utils.byte_swap(h1[16], h1[17]), 1);
 									break;
 								}
 						}
@@ -109,31 +109,40 @@ namespace Animator
 								s.ReadExactly(ch);
 								int size_of_chunk = Utils.swp(ch[0], ch[1], ch[2], ch[3]);
 								int chunk_type = Utils.byte_swap(ch[4], ch[5]);
-								valid = false;
 								switch (chunk_type) {
 									case 11:
 										{
+											// Packets of a skip and a count (0 means 256), each then
+											// followed by its colours.
 											byte[] cb = new byte[4];
-											s.ReadExactly(cb);
-											int howmany = cb[3];
-											if (howmany == 0) {
-												howmany = 256;
-											}
-											if (howmany < 0) {
-												howmany += 256;
-											}
-											data = new byte[howmany * 3];
-											s.ReadExactly(data);
-											int q = 0;
-											for (int ch_d = 0; ch_d < howmany; ch_d++) {
-												int rr = data[q + 0];
-												int gg = data[q + 1];
-												int bb = data[q + 2];
-												q += 3;
+											s.ReadExactly(cb, 0, 2);
+											int packets = Utils.byte_swap(cb[0], cb[1]);
+											int first = 0;
+											for (int packet = 0; packet < packets; packet++) {
+												s.ReadExactly(cb, 2, 2);
+												first += cb[2];
+												int howmany = cb[3];
+												if (howmany == 0) {
+													howmany = 256;
+												}
+												if (howmany < 0) {
+													howmany += 256;
+												}
+												require(first + howmany <= 256);
+												data = new byte[howmany * 3];
+												s.ReadExactly(data);
+												int q = 0;
+												for (int ch_d = 0; ch_d < howmany; ch_d++) {
+													int rr = data[q + 0];
+													int gg = data[q + 1];
+													int bb = data[q + 2];
+													q += 3;
 
-												red[ch_d] = ((rr << 2));
-												green[ch_d] = ((gg << 2));
-												blue[ch_d] = ((bb << 2));
+													red[first + ch_d] = ((rr << 2));
+													green[first + ch_d] = ((gg << 2));
+													blue[first + ch_d] = ((bb << 2));
+												}
+												first += howmany;
 											}
 											break;
 										}
@@ -189,26 +198,36 @@ namespace Animator
 										}
 									case 4:
 										{
+											// Packets of a skip and a count (0 means 256), each then
+											// followed by its colours.
 											byte[] cb = new byte[4];
-											s.ReadExactly(cb);
-											int howmany = cb[3];
-											if (howmany == 0) {
-												howmany = 256;
-											}
-											if (howmany < 0) {
-												howmany += 256;
-											}
-											data = new byte[howmany * 3];
-											s.ReadExactly(data);
-											int q = 0;
-											for (int ch_d = 0; ch_d < howmany; ch_d++) {
-												int rr = data[q + 0];
-												int gg = data[q + 1];
-												int bb = data[q + 2];
-												q += 3;
-												red[ch_d] = rr;
-												green[ch_d] = gg;
-												blue[ch_d] = bb;
+											s.ReadExactly(cb, 0, 2);
+											int packets = Utils.byte_swap(cb[0], cb[1]);
+											int first = 0;
+											for (int packet = 0; packet < packets; packet++) {
+												s.ReadExactly(cb, 2, 2);
+												first += cb[2];
+												int howmany = cb[3];
+												if (howmany == 0) {
+													howmany = 256;
+												}
+												if (howmany < 0) {
+													howmany += 256;
+												}
+												require(first + howmany <= 256);
+												data = new byte[howmany * 3];
+												s.ReadExactly(data);
+												int q = 0;
+												for (int ch_d = 0; ch_d < howmany; ch_d++) {
+													int rr = data[q + 0];
+													int gg = data[q + 1];
+													int bb = data[q + 2];
+													q += 3;
+													red[first + ch_d] = rr;
+													green[first + ch_d] = gg;
+													blue[first + ch_d] = bb;
+												}
+												first += howmany;
 											}
 											break;
 										}
@@ -255,6 +274,59 @@ namespace Animator
 													image[i, scan_y] = colours;
 													l++;
 												}
+											}
+											valid = true;
+											break;
+										}
+									case 7:
+										{
+											// Word delta (FLC): for each changed line, opcode words (a
+											// count of lines to skip, or the last pixel of an odd-width
+											// line) up to the count of packets. Each packet is a column
+											// skip, then a count of words: copied when positive, one
+											// word repeated when negative.
+											data = read_chunk(s, size_of_chunk);
+											require(data.Length >= 2);
+											int lines = Utils.byte_swap(data[0], data[1]);
+											l = 2;
+											int scan_y = 0;
+											for (int line = 0; line < lines; line++) {
+												int word;
+												do {
+													require(l + 2 <= data.Length);
+													word = Utils.byte_swap(data[l], data[l + 1]);
+													l += 2;
+													if ((word & 0xC000) == 0xC000) {
+														scan_y -= (short)word;
+													} else if ((word & 0xC000) == 0x8000) {
+														require(scan_y < res_h && res_w > 0);
+														image[res_w - 1, scan_y] = word & 0xFF;
+													}
+												} while ((word & 0xC000) != 0);
+												require(scan_y < res_h);
+												x = 0;
+												for (int packet = 0; packet < word; packet++) {
+													require(l + 2 <= data.Length);
+													x += data[l++];
+													int words = (sbyte)data[l++];
+													if (words >= 0) {
+														require(x + words * 2 <= res_w && l + words * 2 <= data.Length);
+														for (int i = 0; i < words * 2; i++) {
+															image[x, scan_y] = data[l++];
+															x++;
+														}
+													} else {
+														words = (0 - words);
+														require(x + words * 2 <= res_w && l + 2 <= data.Length);
+														for (int i = 0; i < words; i++) {
+															image[x, scan_y] = data[l];
+															image[x + 1, scan_y] = data[l + 1];
+															x += 2;
+														}
+														l += 2;
+													}
+												}
+												scan_y++;
 											}
 											valid = true;
 											break;

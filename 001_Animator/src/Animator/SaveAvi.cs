@@ -25,7 +25,7 @@ namespace Animator;
             speed = 142;
         }
 
-        public void run (){
+        public bool run (){
             Console.WriteLine("Speed: " + speed.ToString());
 
             byte[] lisztl = new byte[ 8 + 48];
@@ -66,7 +66,8 @@ namespace Animator;
 
                     byte[] data;
 
-                    int framesize = width * height * 3;
+                    // Rows of a DIB frame are padded to a multiple of 4 bytes.
+                    int framesize = ((width * 3 + 3) & ~3) * height;
                     int total = 8196 + (frames * (8+framesize));
                     total += 8 + (16 * frames);
 
@@ -93,6 +94,13 @@ namespace Animator;
                     junk[3] = (byte)'h';
                     junk[4] = (byte)(lisztl.Length);
                     file.Write(junk);
+
+                    // Microseconds a frame; a rate of 0 or less counts as 1 fps.
+                    int usec = 1000000 / Math.Max(parent.fps, 1);
+                    lisztl[0] = (byte)(usec&255);
+                    lisztl[1] = (byte)((usec >> 8)&255);
+                    lisztl[2] = (byte)((usec >> 16)&255);
+                    lisztl[3] = (byte)((usec >> 24)&255);
 
                     lisztl[12] = 10;
                     lisztl[13] = 0;
@@ -160,6 +168,9 @@ namespace Animator;
                     listvids[25] = (byte)0;
                     listvids[26] = (byte)0;
                     listvids[27] = (byte)0;
+                    // Stream length in frames
+                    listvids[32] = (byte)(frames&255);
+                    listvids[33] = (byte)((frames >> 8)&255);
 
                     file.Write(listvids,0, listvids.Length);
 
@@ -171,6 +182,7 @@ namespace Animator;
                     junk[4] = (byte)(stream.Length);
                     file.Write(junk);
 
+                    stream[0] = 40;
                     stream[4] = (byte)(width&255);
                     stream[5] = (byte)((width >> 8)&255);
                     stream[6] = (byte)((width >> 16)&255);
@@ -318,9 +330,11 @@ namespace Animator;
                         file.Write(junk);
                     }
                 }
-            } catch (IOException e) {
+            } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                     Console.WriteLine("Save AVI file not found error...");
                     Console.WriteLine(e);
+                    return false;
             }
+            return true;
         }
     }

@@ -22,10 +22,11 @@ namespace Animator;
             height =(short) parent.height;
             outname = fn;
             fps = parent.fps;
-            speed = 1000 / fps;
+            // A rate of 0 or less is saved as 1 fps, as Player plays it.
+            speed = 1000 / Math.Max(fps, 1);
         }
 
-        public void run (){
+        public bool run (){
 
 
             int filesize = 128;
@@ -98,10 +99,12 @@ namespace Animator;
                 Console.WriteLine("Done " + frames.ToString() + " frames" );
                 Console.WriteLine("Filesize " + filesize.ToString());
 
-            } catch (IOException e) {
+            } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                 Console.WriteLine("Savefli file not found error...");
                 Console.WriteLine(e);
+                return false;
             }
+            return true;
         }
 
         // RLE encode into FLC type
