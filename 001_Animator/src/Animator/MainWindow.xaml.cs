@@ -560,10 +560,16 @@ namespace Animator
         /// <summary>
         /// Flood fill uses an explicit stack rather than recursion, so large areas cannot exhaust
         /// the call stack. Each filled pixel pushes its four neighbours, so the fill spreads across
-        /// edges and never diagonally.
+        /// edges and never diagonally. Filling with the colour already there changes nothing, and
+        /// would never end, as every pixel filled would still match.
         /// </summary>
         public void fill_area(int fx, int fy, Color oldcolor, Color newcolor)
         {
+            if (oldcolor == newcolor)
+            {
+                return;
+            }
+
             fillStack.Push(new Point(fx, fy));
             while (fillStack.Count > 0)
             {
@@ -677,8 +683,10 @@ namespace Animator
             {
                 try
                 {
+                    // resize_img reads 4 bytes a pixel, so grey, palette and 24-bit images are
+                    // converted first.
                     BitmapImage bi = new BitmapImage(new Uri(myfile));
-                    WriteableBitmap wtmp = new WriteableBitmap(bi);
+                    WriteableBitmap wtmp = new WriteableBitmap(new FormatConvertedBitmap(bi, PixelFormats.Bgra32, null, 0));
 
                     if (bi != null)
                     {
@@ -744,19 +752,19 @@ namespace Animator
             if (changed)
             {
                 Console.WriteLine(" -- {0} x {1}", sx, sy);
-                // The scale factor comes from the longer side, so the aspect ratio is kept. For
-                // example, 800x400 into 320x240 gives dx=2.5 and dy≈1.67. Since sx>sy, dy becomes
-                // 2.5, giving nx=320 and ny=160.
+                // The scale factor is the larger of the two ratios, so the picture fits and the
+                // aspect ratio is kept. For example, 800x400 into 320x240 gives dx=2.5 and dy≈1.67.
+                // Since dx>dy, dy becomes 2.5, giving nx=320 and ny=160.
                 float dx = (((float)sx) / ((float)width));
                 float dy = (((float)sy) / ((float)height));
 
               
-                if (sx > sy)
+                if (dx > dy)
                 {
                     dy = dx;
                 }
 
-                if (sy > sx)
+                if (dy > dx)
                 {
                     dx = dy;
                 }
@@ -819,7 +827,7 @@ namespace Animator
             else
             {
                 bool sized = false;
-                if (sx < width) { sized = true; }
+                if (sx <= width) { sized = true; }
                 if (sy < height) { sized = true; }
 
                 if (sized)
@@ -827,8 +835,8 @@ namespace Animator
                     int sidx = 0;
                     int sidy = 0;
 
-                    // A smaller picture is copied 1:1 and centred. For example, 200x100 into
-                    // 320x240 gives sidx=60 and sidy=70.
+                    // A picture no larger than the frame is copied 1:1 and centred. For example,
+                    // 200x100 into 320x240 gives sidx=60 and sidy=70.
                     if (sy < height)
                     {
                         sidy = (height - sy) >> 1;
@@ -1269,8 +1277,9 @@ namespace Animator
             }
 
             SaveAvi sa = new SaveAvi(this, loaded_file);
-            sa.run();
-            saved = true;
+            saved = sa.run();
+            if (!saved) { cannot_write(loaded_file); }
+            update_title();
         }
 
         private void saveas()
@@ -1282,10 +1291,22 @@ namespace Animator
             if (sfd.ShowDialog() == true)
             {
                 SaveAvi sa = new SaveAvi(this, sfd.FileName);
-                sa.run();
-                loaded_file = sfd.FileName;
-                saved = true;
+                if (sa.run())
+                {
+                    loaded_file = sfd.FileName;
+                    saved = true;
+                    update_title();
+                }
+                else
+                {
+                    cannot_write(sfd.FileName);
+                }
             }
+        }
+
+        private void cannot_write(string filename)
+        {
+            MessageBox.Show("Could not write " + filename, "Save", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         public void export_fli(object sender, RoutedEventArgs e)
@@ -1297,7 +1318,7 @@ namespace Animator
             if (sfd.ShowDialog() == true)
             {
                 SaveFli sf = new SaveFli(this, sfd.FileName);
-                sf.run();
+                if (!sf.run()) { cannot_write(sfd.FileName); }
             }
         }
 
@@ -1310,7 +1331,7 @@ namespace Animator
             if (sfd.ShowDialog() == true)
             {
                 ExportCvc ec = new ExportCvc(this, sfd.FileName);
-                ec.run();
+                if (!ec.run()) { cannot_write(sfd.FileName); }
             }
         }
 
@@ -1323,7 +1344,7 @@ namespace Animator
             if (sfd.ShowDialog() == true)
             {
                 SaveAvi sa = new SaveAvi(this, sfd.FileName);
-                sa.run();
+                if (!sa.run()) { cannot_write(sfd.FileName); }
             }
         }
 
