@@ -104,16 +104,16 @@ namespace Animator
                 {
                     string filename = dlg.FileName;
 
-                    // The loader is chosen by file extension, and the comparison is
-                    // case-sensitive.
-                    if (filename.EndsWith(".fli") || filename.EndsWith(".flc"))
+                    // The loader is chosen by file extension, in any case: the dialog lists
+                    // "ANIM.FLC" too.
+                    if (filename.EndsWith(".fli", StringComparison.OrdinalIgnoreCase) || filename.EndsWith(".flc", StringComparison.OrdinalIgnoreCase))
                     {
                         LoadFli load = new LoadFli();
                         load.init(filename, this);
                         load.run();
                     }
 
-                    if (filename.EndsWith(".avi"))
+                    if (filename.EndsWith(".avi", StringComparison.OrdinalIgnoreCase))
                     {
                         LoadAvi load = new LoadAvi();
                         load.init(filename, this);
@@ -198,7 +198,8 @@ namespace Animator
                     byte bgg = wnew.bg.G;
                     byte bgb = wnew.bg.B;
 
-                    for (int i = 0; i < wnew.frames; i++)
+                    // An empty frame count gives 0; a clip always keeps at least one frame.
+                    for (int i = 0; i < Math.Max(wnew.frames, 1); i++)
                     {
                         frames.Add(new AnimFrame(width, height));
                         frames[i].Fill(bgr, bgg, bgb);
@@ -674,7 +675,7 @@ namespace Animator
 
             // .qoi files go through ImportQoi; everything else goes through the WPF image
             // decoders.
-            if (myfile.EndsWith(".qoi"))
+            if (myfile.EndsWith(".qoi", StringComparison.OrdinalIgnoreCase))
             {
                 ok = loadQoi(myfile);
                 Console.WriteLine("Imported QOI: {0}", ok);
