@@ -330,6 +330,17 @@ public class PartTests : IDisposable
         Assert.Equal(data, File.ReadAllBytes(GameAssetConfig.GetPathFromLocal(node.AssetName)));
         File.Delete(GameAssetConfig.GetPathFromLocal(node.AssetStemp));
         Assert.Equal(LocalAssetsHelper.LocalAssetState.ExistsOnly, LocalAssetsHelper.AssetInLocalState(node));
+
+        // A data file that cannot be written gets no marker.
+        Bundle("Hero/Blocked", GameAsset.AssetTypes.Object);
+        var blocked = Node("Hero/Blocked");
+        Directory.CreateDirectory(GameAssetConfig.GetPathFromLocal(blocked.AssetName));
+        CaptureLog(log =>
+        {
+            LocalAssetsHelper.StartSaveAssetbundle(blocked, data);
+            Frames(1);
+        });
+        Assert.False(File.Exists(GameAssetConfig.GetPathFromLocal(blocked.AssetStemp)));
     }
 
     [Fact]
@@ -397,5 +408,11 @@ public class PartTests : IDisposable
         var second = MonoInstancePool.GetInstance<LocalAssetsHelper>("pool-test");
         Assert.NotSame(first, second);
         Assert.True(second != null);
+        // Another type under the same name is an instance of its own.
+        Assert.True(MonoInstancePool.GetInstance<OtherBehaviour>("pool-test") != null);
+    }
+
+    class OtherBehaviour : MonoBehaviour
+    {
     }
 }

@@ -18,7 +18,7 @@ internal class AssetBundleLoader : MonoBehaviour
         {
             if (GameAsset.DebugForLoadTime)
             {
-                Debug.Log(string.Format("### >>>> Load :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).Milliseconds));
+                Debug.Log(string.Format("### >>>> Load :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).TotalMilliseconds));
                 time = System.DateTime.Now;
             }
 
@@ -27,7 +27,7 @@ internal class AssetBundleLoader : MonoBehaviour
 
             if (GameAsset.DebugForLoadTime)
             {
-                Debug.Log(string.Format("### >>>> Process OnFinish :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).Milliseconds));
+                Debug.Log(string.Format("### >>>> Process OnFinish :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).TotalMilliseconds));
             }
         }
 

@@ -122,7 +122,7 @@ public static class GameAsset
         {
             if (DebugForLoadTime)
             {
-                Debug.Log(string.Format("### >>>> Load :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).Milliseconds));
+                Debug.Log(string.Format("### >>>> Load :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).TotalMilliseconds));
                 time = System.DateTime.Now;
             }
 
@@ -131,7 +131,7 @@ public static class GameAsset
 
             if (DebugForLoadTime)
             {
-                Debug.Log(string.Format("### >>>> Process OnFinish :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).Milliseconds));
+                Debug.Log(string.Format("### >>>> Process OnFinish :{0} use Time:{1} ms", assetName, (System.DateTime.Now - time).TotalMilliseconds));
             }
         }
     }

@@ -285,10 +285,18 @@ public class LocalAssetsHelper : MonoBehaviour
 
 		yield return null;
 		string path = GameAssetConfig.GetPathFromLocal(data.asset.AssetName);
-		// The data is written before its marker, so a marker never exists without the file having
-		// been written first. The marker is still written when SaveDataSync returns false.
-		SaveDataSync(path, data.bytes);
-		SaveAssetbundleStempFile(data.asset);
+		// The data is written before its marker, and the marker only when the data was written, so
+		// a marker never stands beside a failed or partial file. A marker that cannot be written is
+		// logged, and the queue goes on.
+		try
+		{
+			if (SaveDataSync(path, data.bytes))
+				SaveAssetbundleStempFile(data.asset);
+		}
+		catch (Exception e)
+		{
+			Debug.LogException(e);
+		}
 		WorkState = kWorkState.kWS_STOP;
 		// Chains to the next queued item, so files are saved one at a time until the queue is
 		// empty.
@@ -339,6 +347,12 @@ public class LocalAssetsHelper : MonoBehaviour
 		{
 			Debug.LogError("Md5 Maker Error >> " + ex.Message);
 			return null;
+		}
+		finally
+		{
+			if (file != null)
+				file.Close();
+			md5Maker.Dispose();
 		}
 
 		return result.ToLower();

@@ -11,9 +11,10 @@ public abstract class MonoInstancePool
     static Dictionary<string, Component> sInstancePool = new Dictionary<string, Component>();
     public static T GetInstance<T>(string sGameObjectName = null) where T : Component
     {
+        // A name keys one instance of each type, so two types under one name are two instances.
         string sKey;
         if (null != sGameObjectName)
-            sKey = sGameObjectName;
+            sKey = typeof(T).FullName + "/" + sGameObjectName;
         else
             sKey = typeof(T).FullName;
 
