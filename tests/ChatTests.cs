@@ -27,7 +27,7 @@ public class ChatTests : IDisposable
         open.ForEach(o => o.Dispose());
     }
 
-    void StartService(string identifier, int port)
+    ChatServiceConfig StartService(string identifier, int port)
     {
         var config = new ChatServiceConfig();
         config.serverIp = "127.0.0.1";
@@ -40,13 +40,15 @@ public class ChatTests : IDisposable
                 received.Add((target, id, m));
         };
         ChatService.Start(config);
+        return config;
     }
 
-    void Login(string identifier)
+    ChatServiceConfig Login(string identifier)
     {
-        StartService(identifier, server.Port);
+        var config = StartService(identifier, server.Port);
         RunUntil(() => statuses.Count > 0);
         Assert.Equal(ChatServiceStatus.Connected, statuses[0]);
+        return config;
     }
 
     static T Wait<T>(T result) where T : ChatServiceAsyncResultBase
@@ -130,6 +132,17 @@ public class ChatTests : IDisposable
         Login("alice");
 
         Assert.True(ChatService.userid > 0);
+    }
+
+    [Fact]
+    public void StartAgainWithTheSameConfigReportsAgain()
+    {
+        var config = Login("alice");
+
+        ChatService.Start(config);
+        RunUntil(() => statuses.Count == 2);
+
+        Assert.Equal(ChatServiceStatus.Connected, statuses[1]);
     }
 
     [Fact]
@@ -247,8 +260,13 @@ public class ChatTests : IDisposable
         Frames(20);
 
         Assert.Equal(new[] { ChatServiceStatus.Connected, ChatServiceStatus.Disconnected }, statuses);
-        Assert.False(ChatService.Ping().done);
+        var ping = ChatService.Ping();
+        Assert.False(ping.done);
         other.Sync();
+
+        // Stop still cancels what the kick left pending.
+        ChatService.Stop();
+        Assert.Equal((true, ChatErrorCode.Cancelled), (ping.done, ping.result));
     }
 
     [Fact]

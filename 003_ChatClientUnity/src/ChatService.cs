@@ -65,8 +65,8 @@ namespace ChatClientUnity
 		}
 		
 		/// <summary>
-		/// Stop runs first, so a restart cancels every pending request and drops the previous
-		/// status callback.
+		/// Stop runs first, so a restart cancels every pending request and no longer reports to
+		/// the previous config; the same config may be passed again.
 		/// </summary>
 		public static void Start(ChatServiceConfig config)
 		{
@@ -83,25 +83,25 @@ namespace ChatClientUnity
 		
 		/// <summary>
 		/// Pending handles are completed as Cancelled rather than just dropped, so code polling
-		/// them still sees done become true.
+		/// them still sees done become true; also those left by a kick, after which client is
+		/// already null. The caller's config keeps its callbacks.
 		/// </summary>
 		public static void Stop ()
 		{
 			_userid = 0;
 			if (config != null){
-				config.onServiceStatusChange = null;
 				config = null;
 			}
 			if (client != null){
 				client.Stop();
 				client = null;
-				// Clean up async result.
-				foreach (ChatServiceAsyncResultBase res in asyncResults.Values) {
-					res._done = true;
-					res._result = ChatErrorCode.Cancelled;
-				}
-				asyncResults.Clear();
 			}
+			// Clean up async result.
+			foreach (ChatServiceAsyncResultBase res in asyncResults.Values) {
+				res._done = true;
+				res._result = ChatErrorCode.Cancelled;
+			}
+			asyncResults.Clear();
 		}
 
 		/// <summary>
