@@ -111,9 +111,12 @@ namespace Animator
 								int chunk_type = Utils.byte_swap(ch[4], ch[5]);
 								switch (chunk_type) {
 									case 11:
+									case 4:
 										{
 											// Packets of a skip and a count (0 means 256), each then
-											// followed by its colours.
+											// followed by its colours: 6-bit levels in chunk 11, scaled
+											// up by 4, and 8-bit ones in chunk 4.
+											int shift = chunk_type == 11 ? 2 : 0;
 											byte[] cb = new byte[4];
 											s.ReadExactly(cb, 0, 2);
 											int packets = Utils.byte_swap(cb[0], cb[1]);
@@ -138,9 +141,9 @@ namespace Animator
 													int bb = data[q + 2];
 													q += 3;
 
-													red[first + ch_d] = ((rr << 2));
-													green[first + ch_d] = ((gg << 2));
-													blue[first + ch_d] = ((bb << 2));
+													red[first + ch_d] = ((rr << shift));
+													green[first + ch_d] = ((gg << shift));
+													blue[first + ch_d] = ((bb << shift));
 												}
 												first += howmany;
 											}
@@ -194,41 +197,6 @@ namespace Animator
 												}
 											}
 											valid = true;
-											break;
-										}
-									case 4:
-										{
-											// Packets of a skip and a count (0 means 256), each then
-											// followed by its colours.
-											byte[] cb = new byte[4];
-											s.ReadExactly(cb, 0, 2);
-											int packets = Utils.byte_swap(cb[0], cb[1]);
-											int first = 0;
-											for (int packet = 0; packet < packets; packet++) {
-												s.ReadExactly(cb, 2, 2);
-												first += cb[2];
-												int howmany = cb[3];
-												if (howmany == 0) {
-													howmany = 256;
-												}
-												if (howmany < 0) {
-													howmany += 256;
-												}
-												require(first + howmany <= 256);
-												data = new byte[howmany * 3];
-												s.ReadExactly(data);
-												int q = 0;
-												for (int ch_d = 0; ch_d < howmany; ch_d++) {
-													int rr = data[q + 0];
-													int gg = data[q + 1];
-													int bb = data[q + 2];
-													q += 3;
-													red[first + ch_d] = rr;
-													green[first + ch_d] = gg;
-													blue[first + ch_d] = bb;
-												}
-												first += howmany;
-											}
 											break;
 										}
 									case 15:
