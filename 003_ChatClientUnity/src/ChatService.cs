@@ -89,9 +89,7 @@ namespace ChatClientUnity
 		public static void Stop ()
 		{
 			_userid = 0;
-			if (config != null){
-				config = null;
-			}
+			config = null;
 			if (client != null){
 				client.Stop();
 				client = null;

@@ -827,42 +827,35 @@ namespace Animator
             }
             else
             {
-                bool sized = false;
-                if (sx <= width) { sized = true; }
-                if (sy < height) { sized = true; }
+                int sidx = 0;
+                int sidy = 0;
 
-                if (sized)
+                // A picture no larger than the frame is copied 1:1 and centred. For example,
+                // 200x100 into 320x240 gives sidx=60 and sidy=70.
+                if (sy < height)
                 {
-                    int sidx = 0;
-                    int sidy = 0;
+                    sidy = (height - sy) >> 1;
+                }
 
-                    // A picture no larger than the frame is copied 1:1 and centred. For example,
-                    // 200x100 into 320x240 gives sidx=60 and sidy=70.
-                    if (sy < height)
-                    {
-                        sidy = (height - sy) >> 1;
-                    }
+                if (sx < width)
+                {
+                    sidx = (width - sx) >> 1;
+                }
 
-                    if (sx < width)
+                for (int y = 0; y < sy; y++)
+                {
+                    for (int x = 0; x < sx; x++)
                     {
-                        sidx = (width - sx) >> 1;
-                    }
+                        int ix2 = (y * sx * px_size) + (x * px_size);
 
-                    for (int y = 0; y < sy; y++)
-                    {
-                        for (int x = 0; x < sx; x++)
+                        byte b = pdata[ix2 + 0];
+                        byte g = pdata[ix2 + 1];
+                        byte r = pdata[ix2 + 2];
+                        byte a = pdata[ix2 + 3];
+
+                        if (sidx+x < width && sidy+y < height)
                         {
-                            int ix2 = (y * sx * px_size) + (x * px_size);
-
-                            byte b = pdata[ix2 + 0];
-                            byte g = pdata[ix2 + 1];
-                            byte r = pdata[ix2 + 2];
-                            byte a = pdata[ix2 + 3];
-
-                            if (sidx+x < width && sidy+y < height)
-                            {
-                                frames[current_frame].SetPixel( sidx+x, sidy+y, r, g, b);
-                            }
+                            frames[current_frame].SetPixel( sidx+x, sidy+y, r, g, b);
                         }
                     }
                 }
