@@ -44,7 +44,7 @@ namespace Animator
             AnimFrame.height = h;
             AnimFrame.two_bit = new byte[40 * 100];
             AnimFrame.eight_bit = new byte[w * h];
-            AnimFrame.true_bit = new byte[((w * 3 + 3) & ~3) * h];
+            AnimFrame.true_bit = new byte[AnimFrame.true_stride(w) * h];
             return frame;
         }
     }

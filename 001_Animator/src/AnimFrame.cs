@@ -52,7 +52,7 @@ public class AnimFrame
             // size.
             two_bit = new byte[40 * 100];
             eight_bit = new byte[width * height];
-            true_bit = new byte[((width * 3 + 3) & ~3) * height];
+            true_bit = new byte[true_stride(width) * height];
             undo = new byte[width * height * 4];
             // Odd sizes round down, e.g. 161 wide gives an 80-wide thumbnail.
             thumb_width = w / 2;
@@ -427,6 +427,14 @@ public class AnimFrame
     }
 
     /// <summary>
+    /// Bytes in a 24-bit DIB row of w pixels: rows are padded to a multiple of 4 bytes.
+    /// </summary>
+    public static int true_stride(int w)
+    {
+        return (w * 3 + 3) & ~3;
+    }
+
+    /// <summary>
     /// Writes 24-bit B, G, R with the last row first, dropping alpha. Each row is padded to a
     /// multiple of 4 bytes, as a DIB frame is.
     /// </summary>
@@ -436,7 +444,7 @@ public class AnimFrame
 
         for (int y = 0; y < height; y++)
         {
-            int s = (height - 1 - y) * ((width * 3 + 3) & ~3);
+            int s = (height - 1 - y) * true_stride(width);
 
             for (int x = 0; x < width; x++)
             {

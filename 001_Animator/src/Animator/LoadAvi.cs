@@ -226,7 +226,7 @@ namespace Animator
 								switch (compress) {
 									case 0: {
 											// DIB BI_RGB: each row is padded to a multiple of 4 bytes
-											int stride = (bmhd_w * 3 + 3) & ~3;
+											int stride = AnimFrame.true_stride(bmhd_w);
 											if (imgData.Length < stride * bmhd_h) {
 												Console.WriteLine("AVI : Frame data too short!");
 												return false;

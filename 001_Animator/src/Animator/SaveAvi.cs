@@ -67,7 +67,7 @@ namespace Animator;
                     byte[] data;
 
                     // Rows of a DIB frame are padded to a multiple of 4 bytes.
-                    int framesize = ((width * 3 + 3) & ~3) * height;
+                    int framesize = AnimFrame.true_stride(width) * height;
                     int total = 8196 + (frames * (8+framesize));
                     total += 8 + (16 * frames);
 
