@@ -338,7 +338,6 @@ public class LocalAssetsHelper : MonoBehaviour
 		{
 			file = new FileStream(fullpath, FileMode.Open, FileAccess.Read, FileShare.Read);
 			hash = md5Maker.ComputeHash(file);
-			file.Close();
 			md5 = BitConverter.ToString(hash);
 			md5 = md5.Replace("-", "");
 			result = md5;
