@@ -114,9 +114,9 @@ public class AnimFrame
             return;
         }
 
-        data[n] = (byte)b;
-        data[n + 1] = (byte)g;
-        data[n + 2] = (byte)r;
+        data[n] = b;
+        data[n + 1] = g;
+        data[n + 2] = r;
         data[n + 3] = 255;
     }
 
@@ -140,12 +140,8 @@ public class AnimFrame
     public Color getRGB(int x, int y)
     {
         int ix = y * (width * 4) + x * 4;
-        byte br = data[ix];
-        byte bg = data[ix + 1];
-        byte bb = data[ix + 2];
-        Color c = Color.FromRgb(bb, bg, br);
 
-        return c;
+        return Color.FromRgb(data[ix + 2], data[ix + 1], data[ix]);
     }
 
     /// <summary>
@@ -154,13 +150,10 @@ public class AnimFrame
     public void setRGB(int x, int y, Color col)
     {
         int ix = y * (width * 4) + x * 4;
-        byte br = col.R;
-        byte bg = col.G;
-        byte bb = col.B;
 
-        data[ix] = bb;
-        data[ix + 1] = bg;
-        data[ix + 2] = br;
+        data[ix] = col.B;
+        data[ix + 1] = col.G;
+        data[ix + 2] = col.R;
     }
 
     public void Fill(byte r, byte g, byte b)
@@ -171,9 +164,9 @@ public class AnimFrame
         {
             for (int x = 0; x < width; x++)
             {
-                data[n] = (byte)b;
-                data[n + 1] = (byte)g;
-                data[n + 2] = (byte)r;
+                data[n] = b;
+                data[n + 1] = g;
+                data[n + 2] = r;
                 data[n + 3] = 255;
                 n += 4;
             }

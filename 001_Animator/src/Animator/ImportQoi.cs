@@ -117,14 +117,14 @@ namespace Animator
 								case 1:		// OP_DIFF			== 01xxyyzz
 								{
 									byte dr = (byte)((oop & 0b00110000) >> 4);
-									byte db = (byte)((oop & 0b00001100) >> 2);
-									byte dg = (byte)(oop & 0b00000011);
+									byte dg = (byte)((oop & 0b00001100) >> 2);
+									byte db = (byte)(oop & 0b00000011);
 									dr -= 2;
-									db -= 2;
 									dg -= 2;
+									db -= 2;
 									col.r += dr;
-									col.g += db;
-									col.b += dg;
+									col.g += dg;
+									col.b += db;
 									break;
 								}
 
@@ -144,7 +144,7 @@ namespace Animator
 								}
 								case 3:		// OP_RUN			== 11xxxxxx
 								{
-									run = (byte)(oop & 0x3f);
+									run = oop & 0x3f;
 									break;
 								}
 								default:

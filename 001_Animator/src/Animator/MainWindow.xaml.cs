@@ -1148,13 +1148,13 @@ namespace Animator
 
                 for (int i = 0; i < odata.Length; i += 4)
                 {
-                    byte br = frames[current_frame].data[i + 0];
-                    byte bg = frames[current_frame].data[i + 1];
-                    byte bb = frames[current_frame].data[i + 2];
+                    byte b = frames[current_frame].data[i + 0];
+                    byte g = frames[current_frame].data[i + 1];
+                    byte r = frames[current_frame].data[i + 2];
 
                     // Pure white pixels of the current frame count as transparent and let the
                     // ghost show through; any other colour is drawn over it.
-                    if (bb != 255 || bg != 255 || br != 255)
+                    if (r != 255 || g != 255 || b != 255)
                     {
                         odata[i + 0] = frames[current_frame].data[i + 0];
                         odata[i + 1] = frames[current_frame].data[i + 1];
