@@ -46,9 +46,9 @@ namespace Animator
 							case 0xAF11:
 								{
 									Console.WriteLine("Old FLI file");
-									int fps3 = Utils.byte_swap(h1[16], h1[17]);
-									Console.WriteLine("FPS" + fps3.ToString());
-									frame_speed = 70 / Math.Max(Utils.byte_swap(h1[16], h1[17]), 1);
+									int speed = Utils.byte_swap(h1[16], h1[17]);
+									Console.WriteLine("FPS" + speed.ToString());
+									frame_speed = 70 / Math.Max(speed, 1);
 									break;
 								}
 							case 0xAF12:
@@ -154,12 +154,12 @@ namespace Animator
 											data = read_chunk(s, size_of_chunk);
 											require(data.Length >= 4);
 
-											int posx = Utils.byte_swap(data[0], data[1]);
-											int posy = Utils.byte_swap(data[2], data[3]);
-											require(posx >= 0 && posy >= 0 && posx + posy <= res_h);
+											int first_line = Utils.byte_swap(data[0], data[1]);
+											int line_count = Utils.byte_swap(data[2], data[3]);
+											require(first_line >= 0 && line_count >= 0 && first_line + line_count <= res_h);
 											l = 4;
 
-											for (int scan_y = posx; scan_y < posx + posy; scan_y++) {
+											for (int scan_y = first_line; scan_y < first_line + line_count; scan_y++) {
 												x = 0;
 												require(l < data.Length);
 												int bytes = data[l++];
@@ -168,27 +168,27 @@ namespace Animator
 												}
 												for (int i = 0; i < bytes; i++) {
 													require(l + 2 <= data.Length);
-													int bytes2 = data[l++];
+													int skip = data[l++];
 
-													if (bytes2 < 0) {
-														bytes2 += 256;
+													if (skip < 0) {
+														skip += 256;
 													}
-													x = x + bytes2;
+													x = x + skip;
 
-													int yyy = (sbyte)data[l++];
-													if (yyy > 0) {
-														require(x + yyy <= res_w && l + yyy <= data.Length);
-														for (int h = 0; h < yyy; h++) {
+													int count = (sbyte)data[l++];
+													if (count > 0) {
+														require(x + count <= res_w && l + count <= data.Length);
+														for (int h = 0; h < count; h++) {
 															int pp = data[l++];
 															image[x, scan_y] = pp;
 															x++;
 														}
 													} else {
-														if (yyy < 0) {
-															yyy = (0 - yyy);
-															require(x + yyy <= res_w && l < data.Length);
+														if (count < 0) {
+															count = (0 - count);
+															require(x + count <= res_w && l < data.Length);
 															int ppp = data[l++];
-															for (int h = 0; h < yyy; h++) {
+															for (int h = 0; h < count; h++) {
 																image[x, scan_y] = ppp;
 																x++;
 															}
@@ -316,10 +316,10 @@ namespace Animator
 								for (int h = 0; h < res_h; h++) {
 									for (int w = 0; w < res_w; w++) {
 
-										int yyy = image[w, h];
-										output[y + 0] = (byte)blue[yyy];
-										output[y + 1] = (byte)green[yyy];
-										output[y + 2] = (byte)red[yyy];
+										int index = image[w, h];
+										output[y + 0] = (byte)blue[index];
+										output[y + 1] = (byte)green[index];
+										output[y + 2] = (byte)red[index];
 										output[y + 3] = 255;
 										y += 4;
 									}
