@@ -368,9 +368,7 @@ namespace ChatClientUnity
 			if (packet.Length == 0){
 				return;
 			}
-			byte opcode = packet [0];
-			ChatOpcode cOpcode = (ChatOpcode)opcode;
-			switch (cOpcode){
+			switch ((ChatOpcode)packet [0]){
 			case ChatOpcode.LoginReply:
 				HandleLoginReply(packet);
 				break;
@@ -383,18 +381,14 @@ namespace ChatClientUnity
 			case ChatOpcode.ReceiveChatMessage:
 				HandleReceiveChatMessage(packet);
 				break;
-			default:
-				switch(cOpcode){
-				case ChatOpcode.Pong:
-					HandlePong(packet);
-					break;
-				case ChatOpcode.GetChannelReply:
-					HandleGetChannelReply(packet);
-					break;
-				case ChatOpcode.QueryUserReply:
-					HandleQueryUserReply(packet);
-					break;
-				}
+			case ChatOpcode.Pong:
+				HandlePong(packet);
+				break;
+			case ChatOpcode.GetChannelReply:
+				HandleGetChannelReply(packet);
+				break;
+			case ChatOpcode.QueryUserReply:
+				HandleQueryUserReply(packet);
 				break;
 			}
 		}

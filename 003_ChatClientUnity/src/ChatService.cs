@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ChatClientUnity;
 using ChatShared;
 using ChatShared.Packets;
 
@@ -309,9 +308,9 @@ namespace ChatClientUnity
 						} else {
 							if (config.onServiceStatusChange != null){
 								config.onServiceStatusChange(ChatServiceStatus.LoginError);
+							}
 						}
 					}
-				}
 					break;
 				// A kick does not reconnect. client becomes null, so the service stays idle until
 				// Start is called again.
