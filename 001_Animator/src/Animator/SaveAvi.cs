@@ -28,10 +28,10 @@ namespace Animator;
         public bool run (){
             Console.WriteLine("Speed: " + speed.ToString());
 
-            byte[] lisztl = new byte[ 8 + 48];
+            byte[] avih = new byte[ 8 + 48];
             byte[] listvids = new byte[ 56];
             byte[] stream = new byte[ 40];
-            byte[] junk  = new byte[8];
+            byte[] chunk  = new byte[8];
             byte[] riff = new byte[12];
             riff[0] = (byte)'R';
             riff[1] = (byte)'I';
@@ -88,46 +88,46 @@ namespace Animator;
                     file.Write(headerl);
 
 
-                    junk[0] = (byte)'a';
-                    junk[1] = (byte)'v';
-                    junk[2] = (byte)'i';
-                    junk[3] = (byte)'h';
-                    junk[4] = (byte)(lisztl.Length);
-                    file.Write(junk);
+                    chunk[0] = (byte)'a';
+                    chunk[1] = (byte)'v';
+                    chunk[2] = (byte)'i';
+                    chunk[3] = (byte)'h';
+                    chunk[4] = (byte)(avih.Length);
+                    file.Write(chunk);
 
                     // Microseconds a frame; a rate of 0 or less counts as 1 fps.
                     int usec = 1000000 / Math.Max(parent.fps, 1);
-                    lisztl[0] = (byte)(usec&255);
-                    lisztl[1] = (byte)((usec >> 8)&255);
-                    lisztl[2] = (byte)((usec >> 16)&255);
-                    lisztl[3] = (byte)((usec >> 24)&255);
+                    avih[0] = (byte)(usec&255);
+                    avih[1] = (byte)((usec >> 8)&255);
+                    avih[2] = (byte)((usec >> 16)&255);
+                    avih[3] = (byte)((usec >> 24)&255);
 
-                    lisztl[12] = 10;
-                    lisztl[13] = 0;
-                    lisztl[14] = 0;
-                    lisztl[15] = 0;
+                    avih[12] = 10;
+                    avih[13] = 0;
+                    avih[14] = 0;
+                    avih[15] = 0;
 
-                    lisztl[16] = (byte)((frames)&255);
-                    lisztl[17] = (byte)((frames >> 8)&255);
-                    lisztl[18] = (byte)((frames >> 16)&255);
-                    lisztl[19] = (byte)((frames >> 24)&255);
+                    avih[16] = (byte)((frames)&255);
+                    avih[17] = (byte)((frames >> 8)&255);
+                    avih[18] = (byte)((frames >> 16)&255);
+                    avih[19] = (byte)((frames >> 24)&255);
 
-                    lisztl[24] = 0x1;
-                    lisztl[25] = 0x00;
-                    lisztl[26] = 0x00;
-                    lisztl[27] = 0x00;
+                    avih[24] = 0x1;
+                    avih[25] = 0x00;
+                    avih[26] = 0x00;
+                    avih[27] = 0x00;
 
-                    lisztl[32] = (byte)(width&255);
-                    lisztl[33] = (byte)((width >> 8)&255);
-                    lisztl[34] = (byte)((width >> 16)&255);
-                    lisztl[35] = (byte)((width >> 24)&255);
+                    avih[32] = (byte)(width&255);
+                    avih[33] = (byte)((width >> 8)&255);
+                    avih[34] = (byte)((width >> 16)&255);
+                    avih[35] = (byte)((width >> 24)&255);
 
-                    lisztl[36] = (byte)(height&255);
-                    lisztl[37] = (byte)((height >> 8)&255);
-                    lisztl[38] = (byte)((height >> 16)&255);
-                    lisztl[39] = (byte)((height >> 24)&255);
+                    avih[36] = (byte)(height&255);
+                    avih[37] = (byte)((height >> 8)&255);
+                    avih[38] = (byte)((height >> 16)&255);
+                    avih[39] = (byte)((height >> 24)&255);
 
-                    file.Write(lisztl,0, lisztl.Length);
+                    file.Write(avih,0, avih.Length);
 
                     cs = 4 + ( 8+ 56) + (8 + 40) + (8 + 4120);
 
@@ -143,12 +143,12 @@ namespace Animator;
                     file.Write(headerl);
 
 
-                    junk[0] = (byte)'s';
-                    junk[1] = (byte)'t';
-                    junk[2] = (byte)'r';
-                    junk[3] = (byte)'h';
-                    junk[4] = (byte)(listvids.Length);
-                    file.Write(junk);
+                    chunk[0] = (byte)'s';
+                    chunk[1] = (byte)'t';
+                    chunk[2] = (byte)'r';
+                    chunk[3] = (byte)'h';
+                    chunk[4] = (byte)(listvids.Length);
+                    file.Write(chunk);
 
 
                     listvids[0] = (byte)'v';
@@ -175,12 +175,12 @@ namespace Animator;
                     file.Write(listvids,0, listvids.Length);
 
 
-                    junk[0] = (byte)'s';
-                    junk[1] = (byte)'t';
-                    junk[2] = (byte)'r';
-                    junk[3] = (byte)'f';
-                    junk[4] = (byte)(stream.Length);
-                    file.Write(junk);
+                    chunk[0] = (byte)'s';
+                    chunk[1] = (byte)'t';
+                    chunk[2] = (byte)'r';
+                    chunk[3] = (byte)'f';
+                    chunk[4] = (byte)(stream.Length);
+                    file.Write(chunk);
 
                     stream[0] = 40;
                     stream[4] = (byte)(width&255);
@@ -204,15 +204,15 @@ namespace Animator;
 
                     cs = 4096 + 24;
                     data = new byte[cs];
-                    junk[0] = (byte)'J';
-                    junk[1] = (byte)'U';
-                    junk[2] = (byte)'N';
-                    junk[3] = (byte)'K';
-                    junk[4] = (byte) (cs&255);
-                    junk[5] = (byte) ((cs>>8)&255);
-                    junk[6] = (byte) ((cs>>16)&255);
-                    junk[7] = (byte) ((cs>>24)&255);
-                    file.Write(junk);
+                    chunk[0] = (byte)'J';
+                    chunk[1] = (byte)'U';
+                    chunk[2] = (byte)'N';
+                    chunk[3] = (byte)'K';
+                    chunk[4] = (byte) (cs&255);
+                    chunk[5] = (byte) ((cs>>8)&255);
+                    chunk[6] = (byte) ((cs>>16)&255);
+                    chunk[7] = (byte) ((cs>>24)&255);
+                    file.Write(chunk);
                     file.Write(data);
 
 
@@ -230,17 +230,17 @@ namespace Animator;
 
                     file.Write(headerl);
 
-                    junk[0] = (byte)'d';
-                    junk[1] = (byte)'m';
-                    junk[2] = (byte)'l';
-                    junk[3] = (byte)'h';
+                    chunk[0] = (byte)'d';
+                    chunk[1] = (byte)'m';
+                    chunk[2] = (byte)'l';
+                    chunk[3] = (byte)'h';
                     cs = 0 + 248;
-                    junk[4] = (byte) (cs &255);
-                    junk[5] = (byte) ((cs >> 8)&255);
-                    junk[6] = (byte) ((cs >> 16)&255);
-                    junk[7] = (byte) ((cs >> 24)&255);
+                    chunk[4] = (byte) (cs &255);
+                    chunk[5] = (byte) ((cs >> 8)&255);
+                    chunk[6] = (byte) ((cs >> 16)&255);
+                    chunk[7] = (byte) ((cs >> 24)&255);
 
-                    file.Write(junk);
+                    file.Write(chunk);
                     data = new byte[248];
                     data[0] = (byte)((frames)&255);
                     data[1] = (byte)((frames >> 8)&255);
@@ -251,15 +251,15 @@ namespace Animator;
 
                     cs = 3576;
                     data = new byte[cs];
-                    junk[0] = (byte)'J';
-                    junk[1] = (byte)'U';
-                    junk[2] = (byte)'N';
-                    junk[3] = (byte)'K';
-                    junk[4] = (byte) (cs&255);
-                    junk[5] = (byte) ((cs>>8)&255);
-                    junk[6] = (byte) ((cs>>16)&255);
-                    junk[7] = (byte) ((cs>>24)&255);
-                    file.Write(junk);
+                    chunk[0] = (byte)'J';
+                    chunk[1] = (byte)'U';
+                    chunk[2] = (byte)'N';
+                    chunk[3] = (byte)'K';
+                    chunk[4] = (byte) (cs&255);
+                    chunk[5] = (byte) ((cs>>8)&255);
+                    chunk[6] = (byte) ((cs>>16)&255);
+                    chunk[7] = (byte) ((cs>>24)&255);
+                    file.Write(chunk);
                     file.Write(data);
 
 
@@ -276,17 +276,17 @@ namespace Animator;
                     file.Write(headerl);
 
                     for(int i=0; i < frames; i++){
-                        junk[0] = (byte)'0';
-                        junk[1] = (byte)'0';
-                        junk[2] = (byte)'d';
-                        junk[3] = (byte)'b';
+                        chunk[0] = (byte)'0';
+                        chunk[1] = (byte)'0';
+                        chunk[2] = (byte)'d';
+                        chunk[3] = (byte)'b';
 
-                        junk[4] = (byte) (framesize &255);
-                        junk[5] = (byte) ((framesize >> 8)&255);
-                        junk[6] = (byte) ((framesize >> 16)&255);
-                        junk[7] = (byte) ((framesize >> 24)&255);
+                        chunk[4] = (byte) (framesize &255);
+                        chunk[5] = (byte) ((framesize >> 8)&255);
+                        chunk[6] = (byte) ((framesize >> 16)&255);
+                        chunk[7] = (byte) ((framesize >> 24)&255);
 
-                        file.Write(junk);
+                        file.Write(chunk);
                         parent.frames[i].make_true();
                         file.Write(AnimFrame.true_bit);
                     }
@@ -294,40 +294,40 @@ namespace Animator;
                     cs =frames * 16;
                     data = new byte[cs];
 
-                    junk[0] = (byte)'i';
-                    junk[1] = (byte)'d';
-                    junk[2] = (byte)'x';
-                    junk[3] = (byte)'1';
+                    chunk[0] = (byte)'i';
+                    chunk[1] = (byte)'d';
+                    chunk[2] = (byte)'x';
+                    chunk[3] = (byte)'1';
 
-                    junk[4] = (byte) (cs &255);
-                    junk[5] = (byte) ((cs >> 8) &255);
-                    junk[6] = (byte) ((cs >> 16)&255);
-                    junk[7] = (byte) ((cs >> 24)&255);
+                    chunk[4] = (byte) (cs &255);
+                    chunk[5] = (byte) ((cs >> 8) &255);
+                    chunk[6] = (byte) ((cs >> 16)&255);
+                    chunk[7] = (byte) ((cs >> 24)&255);
 
-                    file.Write(junk);
+                    file.Write(chunk);
 
                     for(int i=0; i < frames; i++){
-                        junk[0] = (byte)'0';
-                        junk[1] = (byte)'0';
-                        junk[2] = (byte)'d';
-                        junk[3] = (byte)'b';
+                        chunk[0] = (byte)'0';
+                        chunk[1] = (byte)'0';
+                        chunk[2] = (byte)'d';
+                        chunk[3] = (byte)'b';
 
-                        junk[4] = (byte) (16 &255);
-                        junk[5] = (byte) ((16 >> 8)&255);
-                        junk[6] = (byte) ((16 >> 16)&255);
-                        junk[7] = (byte) ((16 >> 24)&255);
-                        file.Write(junk);
+                        chunk[4] = (byte) (16 &255);
+                        chunk[5] = (byte) ((16 >> 8)&255);
+                        chunk[6] = (byte) ((16 >> 16)&255);
+                        chunk[7] = (byte) ((16 >> 24)&255);
+                        file.Write(chunk);
                         cs = 4 + i * (framesize+8) ;
-                        junk[0] = (byte) (cs &255);
-                        junk[1] = (byte) ((cs >> 8)&255);
-                        junk[2] = (byte) ((cs >> 16)&255);
-                        junk[3] = (byte) ((cs >> 24)&255);
-                        junk[4] = (byte) (framesize &255);
-                        junk[5] = (byte) ((framesize >> 8)&255);
-                        junk[6] = (byte) ((framesize >> 16)&255);
-                        junk[7] = (byte) ((framesize >> 24)&255);
+                        chunk[0] = (byte) (cs &255);
+                        chunk[1] = (byte) ((cs >> 8)&255);
+                        chunk[2] = (byte) ((cs >> 16)&255);
+                        chunk[3] = (byte) ((cs >> 24)&255);
+                        chunk[4] = (byte) (framesize &255);
+                        chunk[5] = (byte) ((framesize >> 8)&255);
+                        chunk[6] = (byte) ((framesize >> 16)&255);
+                        chunk[7] = (byte) ((framesize >> 24)&255);
 
-                        file.Write(junk);
+                        file.Write(chunk);
                     }
                 }
             } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
