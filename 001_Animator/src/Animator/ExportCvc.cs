@@ -13,7 +13,7 @@ class ExportCvc(MainWindow p, string fn)
     private string outfn = fn;
     private short frames;
     private short size;
-    private short width = (short)160, height = (short)100;
+    private short width = 160, height = 100;
     private int fps = p.fps;
     private byte[] frame = new byte[4000];
     private byte[] comp = new byte[16000];
@@ -31,19 +31,19 @@ class ExportCvc(MainWindow p, string fn)
 
         byte[] header =
         {
-            (byte)0x63, (byte)0x79, (byte)0x76, (byte)0x64, // id "cyvd"
-            (byte)0, (byte)0, (byte)0, (byte)0,
-            (byte)0, (byte)0, (byte)0, (byte)1
+            0x63, 0x79, 0x76, 0x64, // id "cyvd"
+            0, 0, 0, 0,
+            0, 0, 0, 1
         };
         // Width, height, frame count (4 bytes) and fps, all big-endian.
         byte[] vheader =
         {
-            (byte)0x76, (byte)0x69, (byte)0x64, (byte)0x6f, // id = "vido"
+            0x76, 0x69, 0x64, 0x6f, // id = "vido"
             (byte)((width & 0xff00) >> 8), (byte)(width & 0xff),
             (byte)((height & 0xff00) >> 8), (byte)(height & 0xff),
             (byte)((frames & 0xff000000) >> 24), (byte)((frames & 0xff0000) >> 16), (byte)((frames & 0xff00) >> 8), (byte)(frames & 0xff),
             (byte)((fps & 0xff00) >> 8), (byte)(fps & 0xff),
-            (byte)0x63, (byte)0x79, (byte)0x76, (byte)0x31    // "cyv1"
+            0x63, 0x79, 0x76, 0x31    // "cyv1"
          };
 
         byte[] fheader = new byte[6];
@@ -198,7 +198,7 @@ class ExportCvc(MainWindow p, string fn)
             else
             {
                 comp[n++] = (byte)rle;
-                comp[n++] = (byte)frame[c - 1];
+                comp[n++] = frame[c - 1];
             }
 
             rle = 1;
@@ -214,7 +214,7 @@ class ExportCvc(MainWindow p, string fn)
             else
             {
                 comp[n++] = (byte)rle;
-                comp[n++] = (byte)frame[w * height - 1];
+                comp[n++] = frame[w * height - 1];
             }
         }
 

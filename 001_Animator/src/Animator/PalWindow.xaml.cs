@@ -343,9 +343,9 @@ namespace Animator
             //Find actual
             for (int i = 0; i < 2; i++)
             {
-                byte num_r = (byte)AnimFrame.red[i];
-                byte num_g = (byte)AnimFrame.green[i];
-                byte num_b = (byte)AnimFrame.blue[i];
+                byte num_r = AnimFrame.red[i];
+                byte num_g = AnimFrame.green[i];
+                byte num_b = AnimFrame.blue[i];
 
                 // Only entry 0 affects the shown colour.
                 if (i == 0)

@@ -23,11 +23,11 @@ namespace Animator
         {
             this.rect = new Int32Rect(0, 0, parent.width, parent.height);
 
-            int test = parent.frames.Count;
+            int count = parent.frames.Count;
 
-            for (int i = 0; i < test; i++)
+            for (int i = 0; i < count; i++)
             {
-                System.Console.WriteLine("Playing {0} / {1}", i, test);
+                System.Console.WriteLine("Playing {0} / {1}", i, count);
                 // Invoke waits for the UI thread, so the frame is written with the current i
                 // before the loop advances.
                 parent.Dispatcher.Invoke(() =>
