@@ -809,7 +809,6 @@ namespace Animator
                             byte b = pdata[ofs + 0];
                             byte g = pdata[ofs + 1];
                             byte r = pdata[ofs + 2];
-                            byte a = pdata[ofs + 3];
 
                             if (sidx + x < width && sidy + y < height)
                             {
@@ -851,7 +850,6 @@ namespace Animator
                         byte b = pdata[ix2 + 0];
                         byte g = pdata[ix2 + 1];
                         byte r = pdata[ix2 + 2];
-                        byte a = pdata[ix2 + 3];
 
                         if (sidx+x < width && sidy+y < height)
                         {

@@ -14,14 +14,14 @@ namespace Animator
     /// </summary>
     public partial class NewWindow : Window
     {
-        /// <summary>
-        /// Result code read after closing: 0 cancel, 1 create from the fields, 2 import the files
-        /// in filelist.
-        /// </summary>
         public bool CreateNew;
         public int dimensions;
         public int frames;
         public int fps;
+        /// <summary>
+        /// Result code read after closing: 0 cancel, 1 create from the fields, 2 import the files
+        /// in filelist.
+        /// </summary>
         public int option;
 
         public Color bg = Color.FromRgb(255, 255, 255); //default is white

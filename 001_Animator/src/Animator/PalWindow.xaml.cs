@@ -90,9 +90,7 @@ namespace Animator
                         addLb.Name = "LB_" + bx.ToString() + "_" + by.ToString() + "_" + bz.ToString();
 
 
-                        Color newcol = new Color();
-
-                        newcol = Color.FromRgb(bx, by, bz);
+                        Color newcol = Color.FromRgb(bx, by, bz);
                         addLb.Background = new SolidColorBrush(newcol);
                         addLb.Foreground = new SolidColorBrush(Color.FromRgb(255, 0, 0));
 
@@ -130,9 +128,7 @@ namespace Animator
                 addLb.Name = "GR_" + bx.ToString() + "_" + bx.ToString() + "_" + bx.ToString();
 
 
-                Color newcol = new Color();
-
-                newcol = Color.FromRgb(bx, bx, bx);
+                Color newcol = Color.FromRgb(bx, bx, bx);
                 addLb.Background = new SolidColorBrush(newcol);
                 addLb.Foreground = new SolidColorBrush(Color.FromRgb(255, 0, 0));
 
@@ -166,9 +162,7 @@ namespace Animator
 
                 addLb.Name = "CT_" + x.ToString();
 
-                Color newcol = new Color();
-
-                newcol = Color.FromRgb(custcol[x].r, custcol[x].g, custcol[x].b);
+                Color newcol = Color.FromRgb(custcol[x].r, custcol[x].g, custcol[x].b);
                 addLb.Background = new SolidColorBrush(newcol);
 
 
