@@ -8,7 +8,7 @@ internal class AssetBundleLoader : MonoBehaviour
     {
         public string assetName;
         public GameAsset.AssetTypes assetType = GameAsset.AssetTypes.Object;
-        public int cacheKey = -1;
+        public int cacheKey = (int)AssetCacheType.NoCache;
         public bool autoDestroy = false;
         public AssetBundleLoader.OnLoadProgress loadProgress;
         public AssetBundleLoader.OnLoadFinished loadFinished;
@@ -240,11 +240,11 @@ internal class AssetBundleLoader : MonoBehaviour
             if (li.assetType != GameAsset.AssetTypes.Scene
                 && abRef != null && abRef.mainAsset != null)
             {
-                if (li.cacheKey == -2)
+                if (li.cacheKey == (int)AssetCacheType.CacheBundle)
                 {
                     wwwRef.Retain();
                 }
-                else if (li.cacheKey != -1)
+                else if (li.cacheKey != (int)AssetCacheType.NoCache)
                     AssetCache.CacheAsset(li.assetName, abRef.mainAsset, wwwRef.www.bytes.Length, li.cacheKey);
             }
         }

@@ -222,7 +222,7 @@ public static class GameAsset
         loadQueueLow.Clear();
     }
 
-    public static IEnumerator LoadAssetAsync(string assetName, OnLoadFinished loadFinished = null, OnLoadProgress loadProgress = null, int cacheKey = -1)
+    public static IEnumerator LoadAssetAsync(string assetName, OnLoadFinished loadFinished = null, OnLoadProgress loadProgress = null, int cacheKey = (int)AssetCacheType.NoCache)
     {
         var go = new GameObject("_AssetLoaderImm");
         go.hideFlags = HideFlags.HideAndDontSave;
@@ -262,7 +262,7 @@ public static class GameAsset
     public static void LoadAsset(string assetName,
                                     OnLoadFinished loadFinished = null,
                                     OnLoadProgress loadProgress = null,
-                                    int cacheKey = -1,
+                                    int cacheKey = (int)AssetCacheType.NoCache,
                                     AssetLoadPriority priority = AssetLoadPriority.Middle)
     {
         var li = new LoadItem();
@@ -281,7 +281,7 @@ public static class GameAsset
         var li = new LoadItem();
         li.assetName = assetName;
         li.assetType = AssetTypes.Scene;
-        li.cacheKey = -1;
+        li.cacheKey = (int)AssetCacheType.NoCache;
         li.loadPriority = AssetLoadPriority.Immediate;
         li.loadFinished = loadFinished;
         li.loadProgress = loadProgress;
